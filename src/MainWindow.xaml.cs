@@ -60,18 +60,10 @@ namespace DrasaTra
             }
             SetBusy(false);
 
-            try
-            {
-                _settings = RemoteConfig.Parse(await Net.GetTextAsync(Config.ConfigUrl, "Configuração do launcher", _closing.Token));
-            }
-            catch (LauncherException)
-            {
-                // The fallbacks of a new RemoteConfig stand.
-            }
-            catch (OperationCanceledException)
-            {
-                return;
-            }
+            // Without them the fallbacks of a new RemoteConfig stand.
+            string settings = await TextOrNullAsync(Config.ConfigUrl, "Configuração do launcher");
+            if (settings != null)
+                _settings = RemoteConfig.Parse(settings);
             TitleText.Text = _settings.Title;
             VersionLabelText.Text = _settings.VersionLabel;
             HeroText.Text = _settings.HeroCopy;
@@ -124,13 +116,8 @@ namespace DrasaTra
         /// <summary>The server's own status replaces the one in the settings; a failure keeps those.</summary>
         private async void LoadServerStatus()
         {
-            string text;
-            try
-            {
-                text = await Net.GetTextAsync(_settings.ServerUrl, "Status do servidor", _closing.Token);
-            }
-            catch (LauncherException) { return; }
-            catch (OperationCanceledException) { return; }
+            string text = await TextOrNullAsync(_settings.ServerUrl, "Status do servidor");
+            if (text == null) return;
 
             string status = _settings.Status, detail = _settings.StatusDetail;
             foreach (var pair in TextFormat.ReadPairs(text))
@@ -144,16 +131,21 @@ namespace DrasaTra
 
         private async void LoadNews()
         {
-            string text;
-            try
-            {
-                text = await Net.GetTextAsync(_settings.NewsUrl, "Notícias", _closing.Token);
-            }
-            catch (LauncherException) { return; }
-            catch (OperationCanceledException) { return; }
-
+            string text = await TextOrNullAsync(_settings.NewsUrl, "Notícias");
+            if (text == null) return;
             foreach (NewsItem item in TextFormat.ReadNews(text))
                 NewsPanel.Children.Add(NewsRow(item));
+        }
+
+        /// <summary>The text at url, or null when it can't be had: the window then keeps what it shows.</summary>
+        private async Task<string> TextOrNullAsync(string url, string what)
+        {
+            try
+            {
+                return await Net.GetTextAsync(url, what, _closing.Token);
+            }
+            catch (LauncherException) { return null; }
+            catch (OperationCanceledException) { return null; }
         }
 
         private UIElement NewsRow(NewsItem item)
