@@ -42,9 +42,10 @@ namespace DrasaTra
             if (Path.GetDirectoryName(full) == null)
                 return "O jogo não pode ser instalado direto na raiz do disco. Escolha uma pasta.";
 
-            // The probe creates the missing folders and a file, then removes what it made.
+            // The probe creates the missing folders and a file, then removes what it made. A root
+            // is never one of those.
             string created = null;
-            for (string d = full; d != null && !Directory.Exists(d); d = Path.GetDirectoryName(d))
+            for (string d = full; Path.GetDirectoryName(d) != null && !Directory.Exists(d); d = Path.GetDirectoryName(d))
                 created = d;
             try
             {
@@ -60,9 +61,11 @@ namespace DrasaTra
             }
             finally
             {
-                if (created != null)
+                // Deepest first and never recursive: Directory.Exists is also false for a folder
+                // that can't be read, and such a folder is not ours to empty.
+                for (string d = full; created != null && d != null && d.Length >= created.Length; d = Path.GetDirectoryName(d))
                 {
-                    try { Directory.Delete(created, true); } catch { }
+                    try { Directory.Delete(d); } catch { break; }
                 }
             }
         }
