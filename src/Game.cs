@@ -41,6 +41,7 @@ namespace DrasaTra
 
             if (Path.GetDirectoryName(full) == null)
                 return "O jogo não pode ser instalado direto na raiz do disco. Escolha uma pasta.";
+            full = full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
             // The probe creates the missing folders and a file, then removes what it made. A root
             // is never one of those.

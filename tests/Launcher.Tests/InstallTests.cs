@@ -123,7 +123,7 @@ namespace DrasaTra.Tests
             Assert.NotNull(Game.RejectionReason(""));
             Assert.NotNull(Game.RejectionReason(Path.GetPathRoot(_folder.Path)));
 
-            string fresh = Path.Combine(_folder.Path, "novo", "DrasaTra");
+            string fresh = Path.Combine(_folder.Path, "novo", "DrasaTra") + Path.DirectorySeparatorChar;
             Assert.Null(Game.RejectionReason(fresh));
             Assert.False(Directory.Exists(Path.Combine(_folder.Path, "novo")));
             Assert.Null(Game.RejectionReason(_folder.Path));
