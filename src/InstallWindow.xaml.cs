@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
@@ -104,7 +105,7 @@ namespace DrasaTra
                 // A non-empty folder not already named DrasaTra gets an DrasaTra subfolder, so the
                 // game never mixes with existing files.
                 bool hasContent = Directory.Exists(picked)
-                    && Directory.EnumerateFileSystemEntries(picked).GetEnumerator().MoveNext();
+                    && Directory.EnumerateFileSystemEntries(picked).Any();
                 bool already = string.Equals(Path.GetFileName(
                     picked.TrimEnd('\\')), "DrasaTra", StringComparison.OrdinalIgnoreCase);
 
