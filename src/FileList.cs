@@ -197,7 +197,7 @@ namespace DrasaTra
                 if (line[0] != '#')
                 {
                     // Checked before adding, so at most 200000 entries are kept.
-                    if (list.Entries.Count >= 200000)
+                    if (list.Entries.Count >= Config.MaxFileListEntries)
                         throw new LauncherException("A lista de arquivos tem entradas demais.");
 
                     FileEntry entry = ParseEntry(line);
@@ -220,8 +220,8 @@ namespace DrasaTra
             if (list.Entries.Count == 0)
                 throw new LauncherException("A lista de arquivos não tem nenhum arquivo.");
 
-            // 42949672960 is 40 × 1073741824, a 40 GiB cap on all non-delete entries together.
-            if (list.TotalBytes > 42949672960L)
+            // A 40 GiB cap on all non-delete entries together.
+            if (list.TotalBytes > Config.MaxTotalBytes)
                 throw new LauncherException("A lista de arquivos declara mais dados do que o limite permitido.");
 
             return list;
@@ -247,7 +247,7 @@ namespace DrasaTra
 
             long size;
             // Size is 0 to 4294967296 bytes (4 GiB) inclusive. Anything else skips the entry.
-            if (!long.TryParse(parts[2].Trim(), out size) || size < 0 || size > 4294967296L)
+            if (!long.TryParse(parts[2].Trim(), out size) || size < 0 || size > Config.MaxSingleFileBytes)
                 return null;
 
             string sha = null;
