@@ -30,7 +30,7 @@ namespace DrasaTra
             _single = new System.Threading.Mutex(true, Config.MutexName, out created);
             // With /aguardar, a second copy waits up to 15 s for the first to exit before giving
             // up.
-            if (!created && Array.IndexOf(e.Args, "/aguardar") >= 0 && WaitForPrevious())
+            if (!created && Array.IndexOf(e.Args, Installer.WaitArg) >= 0 && WaitForPrevious())
             {
                 // A instância anterior pediu para esta aguardar: espera ela liberar
                 // o mutex em vez de disputar a substituição do launcher.exe com ela.

@@ -178,7 +178,7 @@ namespace DrasaTra
             Snapshot s = new Snapshot();
             try
             {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Webzen\Mu2\Config"))
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Config.ClientRegKey))
                 {
                     // With no key at all, the Snapshot defaults are returned unchanged.
                     if (key == null) return s;
@@ -230,7 +230,7 @@ namespace DrasaTra
         {
             // Unlike Load, Save lets registry failures propagate, so a failed save is reported
             // before the game starts.
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Webzen\Mu2\Config"))
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Config.ClientRegKey))
             {
                 if (key == null) throw new LauncherException("Não foi possível gravar as opções no registro do Windows.");
 

@@ -397,7 +397,7 @@ namespace DrasaTra
             string url = list.UrlOf(entry);
 
             LauncherException last = null;
-            for (int attempt = 1; attempt <= 3; attempt++)
+            for (int attempt = 1; attempt <= Config.DownloadRetries; attempt++)
             {
                 token.ThrowIfCancellationRequested();
 
@@ -448,7 +448,7 @@ namespace DrasaTra
                     last = ex;
                     if (corrupt)
                         SafeDelete(temp);
-                    if (attempt < 3)
+                    if (attempt < Config.DownloadRetries)
                         await Task.Delay(700 * attempt, token).ConfigureAwait(false);
                 }
             }
@@ -700,7 +700,7 @@ namespace DrasaTra
                 {
                     // The restarted launcher gets SwappedArg so its own ApplyPendingSelfUpdate
                     // returns at once instead of looping on a .mdnew that could not be removed.
-                    Process.Start(new ProcessStartInfo(exe, "/aguardar " + SwappedArg)
+                    Process.Start(new ProcessStartInfo(exe, Installer.WaitArg + " " + SwappedArg)
                     {
                         UseShellExecute = false,
                         WorkingDirectory = Path.GetDirectoryName(exe)
@@ -722,7 +722,7 @@ namespace DrasaTra
             string seed = string.Format(
                 "/c ping 127.0.0.1 -n 3 >nul & move /y \"{0}\" \"{1}\" >nul & "
                     + "start \"\" \"{1}\" {2} {3}",
-                pending, exe, "/aguardar", SwappedArg);
+                pending, exe, Installer.WaitArg, SwappedArg);
 
             Process.Start(new ProcessStartInfo("cmd.exe", seed)
             {
