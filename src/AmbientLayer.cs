@@ -17,7 +17,7 @@ namespace DrasaTra
         /// One particle of any kind; Age runs from 0 to Life and Age/Life drives fade-in, fade-out
         /// and the ember colour slot.
         /// </summary>
-        private sealed class P
+        private sealed class Particle
         {
             public int Kind;           // 0 poeira, 1 fogo (faísca), 2 bokeh
             public double X, Y, Vy;
@@ -31,7 +31,7 @@ namespace DrasaTra
             public double Px, Py, Px2, Py2; // trecho anterior, p/ rastro
         }
 
-        private readonly List<P> _ps = new List<P>();
+        private readonly List<Particle> _particles = new List<Particle>();
         private readonly Random _rng = new Random();
         private Brush[] _emberRamp, _dust, _bokeh;
         private Pen[] _trail;
@@ -117,10 +117,10 @@ namespace DrasaTra
                     (byte)(stops[a].G + (stops[b].G - stops[a].G) * f),
                     (byte)(stops[a].B + (stops[b].B - stops[a].B) * f));
                 _emberRamp[i] = Glow(Color.FromArgb(255, 255, 252, 240), Color.FromArgb(200, c.R, c.G, c.B), 0.22);
-                var pen = new SolidColorBrush(Color.FromArgb(70, c.R, c.G, c.B));
+                var trailBrush = new SolidColorBrush(Color.FromArgb(70, c.R, c.G, c.B));
                 // Frozen brushes and pens are reused every frame without change tracking.
-                pen.Freeze();
-                _trail[i] = new Pen(pen, 1.1) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
+                trailBrush.Freeze();
+                _trail[i] = new Pen(trailBrush, 1.1) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
                 _trail[i].Freeze();
             }
 
@@ -137,9 +137,9 @@ namespace DrasaTra
 
             // The list has a fixed size of 78 particles; dead ones are replaced in place, never
             // added or removed.
-            for (int i = 0; i < 46; i++) _ps.Add(Spawn(0, true));
-            for (int i = 0; i < 26; i++) _ps.Add(Spawn(1, true));
-            for (int i = 0; i < 6; i++) _ps.Add(Spawn(2, true));
+            for (int i = 0; i < 46; i++) _particles.Add(Spawn(0, true));
+            for (int i = 0; i < 26; i++) _particles.Add(Spawn(1, true));
+            for (int i = 0; i < 6; i++) _particles.Add(Spawn(2, true));
         }
 
         private static Brush Glow(Color core, Color mid, double midAt)
@@ -157,11 +157,11 @@ namespace DrasaTra
             return b;
         }
 
-        private P Spawn(int kind, bool anywhere)
+        private Particle Spawn(int kind, bool anywhere)
         {
             // Before layout the size is 0; the minimum of 1 keeps the positions finite.
             double w = Math.Max(1, ActualWidth), h = Math.Max(1, ActualHeight);
-            var p = new P { Kind = kind, Seed = _rng.NextDouble() * 1000, Twinkle = _rng.NextDouble() * Math.PI * 2 };
+            var p = new Particle { Kind = kind, Seed = _rng.NextDouble() * 1000, Twinkle = _rng.NextDouble() * Math.PI * 2 };
             switch (kind)
             {
                 case 0: // poeira dourada: sobe devagar e some
@@ -211,15 +211,15 @@ namespace DrasaTra
                 _mouseSmooth.X + (_mouse.X - _mouseSmooth.X) * Math.Min(1, dt * 3),
                 _mouseSmooth.Y + (_mouse.Y - _mouseSmooth.Y) * Math.Min(1, dt * 3));
 
-            for (int i = 0; i < _ps.Count; i++)
+            for (int i = 0; i < _particles.Count; i++)
             {
-                P p = _ps[i];
+                Particle p = _particles[i];
                 p.Age += dt;
                 // Particles above the top edge also respawn early, so large bokeh fully leave the
                 // screen first.
                 if (p.Age >= p.Life || p.Y < -40)
                 {
-                    _ps[i] = Spawn(p.Kind, false);
+                    _particles[i] = Spawn(p.Kind, false);
                     continue;
                 }
                 // Seed offsets the phase so particles of the same age sway out of sync.
@@ -247,7 +247,7 @@ namespace DrasaTra
             // OnRender can run before Loaded has built the brushes.
             if (_emberRamp == null) return;
             double mx = _mouseSmooth.X - 0.5, my = _mouseSmooth.Y - 0.5;
-            foreach (P p in _ps)
+            foreach (Particle p in _particles)
             {
                 // Deeper layers get more parallax: dust 6 px, sparks 14, bokeh 30 at the far edge
                 // of the mouse range.
