@@ -62,20 +62,20 @@ namespace DrasaTra
             // A 300 MiB margin is required above the needed size. Example: need 10 GiB on a
             // reinstall of a 9 GiB game needs free + 9 GiB ≥ 10.3 GiB. A negative free value means
             // unknown and never blocks.
-            bool short_ = free >= 0 && free + reclaim < _need + 300L * 1024 * 1024;
+            bool notEnoughSpace = free >= 0 && free + reclaim < _need + 300L * 1024 * 1024;
 
             FreeText.Text = free < 0 ? "" : "Livre em " + drive + ": " + Bytes(free);
-            FreeText.Foreground = short_
+            FreeText.Foreground = notEnoughSpace
                 ? (WpfMedia.Brush)FindResource("Offline")
                 : (WpfMedia.Brush)FindResource("Muted");
-            InstallButton.IsEnabled = !short_;
+            InstallButton.IsEnabled = !notEnoughSpace;
         }
 
         private void ChangeClick(object sender, RoutedEventArgs e)
         {
             IntPtr owner = new WindowInteropHelper(this).Handle;
 
-            string start = this.ChosenFolder;
+            string start = ChosenFolder;
             try
             {
                 // The picker starts at the nearest existing ancestor. If none is found, or a path

@@ -719,12 +719,12 @@ namespace DrasaTra
 
             // Só entra aqui se a troca in-place falhar. O cmd espera o processo atual
             // sair, move o .mdnew e abre o launcher com o marcador.
-            string seed = string.Format(
+            string arguments = string.Format(
                 "/c ping 127.0.0.1 -n 3 >nul & move /y \"{0}\" \"{1}\" >nul & "
                     + "start \"\" \"{1}\" {2} {3}",
                 pending, exe, Installer.WaitArg, SwappedArg);
 
-            Process.Start(new ProcessStartInfo("cmd.exe", seed)
+            Process.Start(new ProcessStartInfo("cmd.exe", arguments)
             {
                 CreateNoWindow = true,
                 UseShellExecute = false,
