@@ -73,8 +73,8 @@ namespace DrasaTra
             string exe = AppPaths.ExecutablePath;
             if (exe.IndexOf('"') >= 0 || exe.IndexOf('%') >= 0 || root.IndexOf('"') >= 0 || root.IndexOf('%') >= 0)
                 return;
-            string seed = "/c ping 127.0.0.1 -n 3 >nul & del /f /q \"" + exe + "\" >nul & rd \"" + root + "\" >nul";
-            Process.Start(new ProcessStartInfo("cmd.exe", seed)
+            string arguments = "/c ping 127.0.0.1 -n 3 >nul & del /f /q \"" + exe + "\" >nul & rd \"" + root + "\" >nul";
+            Process.Start(new ProcessStartInfo("cmd.exe", arguments)
             {
                 CreateNoWindow = true,
                 UseShellExecute = false,
